@@ -131,7 +131,7 @@ namespace Vintagestory.API.Common
         {
             PlayerName = name;
             PlayerUID = uid;
-            Entity = new EntityPlayer { Player = this, PlayerUID = uid, RightHandItemSlot = rightHand };
+            Entity = new EntityPlayer { Player = this, RightHandItemSlot = rightHand };
         }
 
         public string PlayerName { get; }
@@ -146,8 +146,8 @@ namespace Vintagestory.API.Common
 
     public class EntityPlayer : EntityAgent
     {
-        public string PlayerUID;
         public IPlayer Player;
+        public string PlayerUID => Player?.PlayerUID;
     }
 
     public class BlockSelection { }

@@ -59,7 +59,6 @@ namespace Vintagestory.Server
 
     public class ServerPlayerData
     {
-        public string PlayerUID;
         public string LastKnownPlayername;
         public string RoleCode;
 
@@ -118,7 +117,7 @@ namespace Vintagestory.Server
         {
             var player = new StandInServerPlayer(name, Guid.NewGuid().ToString());
             players[player.PlayerUID] = player;
-            PlayerData.PlayerDataByUid[player.PlayerUID] = new ServerPlayerData { PlayerUID = player.PlayerUID, LastKnownPlayername = name, RoleCode = Server.Config.DefaultRoleCode };
+            PlayerData.PlayerDataByUid[player.PlayerUID] = new ServerPlayerData { LastKnownPlayername = name, RoleCode = Server.Config.DefaultRoleCode };
             return player;
         }
 
