@@ -92,12 +92,12 @@ namespace CharselItem
         public class ItemCharselToken : Item
         {
             /// <summary>
-            /// Runs on both sides. Only the client sends the packet, but both sides set
-            /// PreventDefault, so no default item use follows.
+            /// Runs on both sides. Only the client sends the packet, and only on the first event of a
+            /// press, but both sides set PreventDefault, so no default item use follows.
             /// </summary>
             public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
             {
-                if (api.Side == EnumAppSide.Client)
+                if (api.Side == EnumAppSide.Client && firstEvent)
                 {
                     var player = byEntity as EntityPlayer;
                     if (player != null)

@@ -58,6 +58,12 @@ namespace CharselItem.Tests
             Assert.Contains("[Server] console: /classonce alice", output);
             Assert.Contains("[Server] message to alice: Теперь вам доступна команда .classsel", output);
             Assert.Null(Hand("alice").Itemstack);
+
+            // Holding use on a stack restarts the interaction with firstEvent false; only the first press uses a token.
+            Hand("alice").Itemstack = new ItemStack(host.Items["charseltoken"].server, 3);
+            var handling = EnumHandHandling.NotHandled;
+            host.Items["charseltoken"].client.OnHeldInteractStart(Hand("alice"), host.Player("alice").client.Entity, null, null, false, ref handling);
+            Assert.Equal(3, Hand("alice").Itemstack.StackSize);
         }
 
         [Fact]
