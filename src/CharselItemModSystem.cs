@@ -63,9 +63,8 @@ namespace CharselItem
         /// The packet's contents are not read. The handler checks the sending player's own right
         /// hand, so a packet from a player who is not holding a token changes nothing.
         /// </summary>
-        private void OnServerMessage(IServerPlayer fromPlayer, CharselPacket packet)
+        private void OnServerMessage(IServerPlayer player, CharselPacket packet)
         {
-            var player = fromPlayer;
             if (player == null) return;
 
             var heldSlot = player.Entity?.RightHandItemSlot;
@@ -80,8 +79,7 @@ namespace CharselItem
 
             serverApi.InjectConsole("/classonce " + player.PlayerName);
 
-            var sp = player as IServerPlayer;
-            sp?.SendMessage(GlobalConstants.GeneralChatGroup, "Теперь вам доступна команда .classsel", EnumChatType.Notification);
+            player.SendMessage(GlobalConstants.GeneralChatGroup, "Теперь вам доступна команда .classsel", EnumChatType.Notification);
 
             // The token is removed only after the command has run. Every earlier return leaves it
             // in the hand.
